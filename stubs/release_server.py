@@ -1,6 +1,6 @@
 # Stand-in for the JARVIN backend (release_server.py): serves health, system info and the
 # dashboard page from its real arguments, writes server.json and exits when the stop file appears.
-import argparse, json, os, sys
+import argparse, json, os
 from http.server import BaseHTTPRequestHandler, HTTPServer
 
 parser = argparse.ArgumentParser()
