@@ -109,9 +109,9 @@ internal class Controller : Form {
     /// </summary>
     private static string Model() {
         var serializer = new JavaScriptSerializer();
-        var map = serializer.Deserialize<DictionaryProxy>(Get("http://127.0.0.1:11434/api/tags", 2500));
+        var tags = serializer.Deserialize<ModelList>(Get("http://127.0.0.1:11434/api/tags", 2500));
         string fallback = null;
-        foreach (var model in map.models ?? new ModelProxy[0]) {
+        foreach (var model in tags.models ?? new ModelInfo[0]) {
             if (string.IsNullOrEmpty(model.name)) continue;
             if (model.name == "qwen2.5:14b") return model.name;
             if (fallback == null) fallback = model.name;
@@ -219,6 +219,6 @@ internal class Controller : Form {
         start.Enabled = true; stopping = false; status.Text = "Jarvin arrestato. I tuoi dati sono conservati.";
     }
 
-    public class DictionaryProxy { public ModelProxy[] models { get; set; } }
-    public class ModelProxy { public string name { get; set; } }
+    public class ModelList { public ModelInfo[] models { get; set; } }
+    public class ModelInfo { public string name { get; set; } }
 }
