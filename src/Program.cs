@@ -108,8 +108,7 @@ internal class Controller : Form {
     /// exists.
     /// </summary>
     private static string Model() {
-        var serializer = new JavaScriptSerializer();
-        var tags = serializer.Deserialize<ModelList>(Get("http://127.0.0.1:11434/api/tags", 2500));
+        var tags = new JavaScriptSerializer().Deserialize<ModelList>(Get("http://127.0.0.1:11434/api/tags", 2500));
         string fallback = null;
         foreach (var model in tags.models ?? new ModelInfo[0]) {
             if (string.IsNullOrEmpty(model.name)) continue;
